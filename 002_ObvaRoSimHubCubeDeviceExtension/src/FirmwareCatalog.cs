@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
+using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -65,6 +68,64 @@ namespace ObvaRo.SimHub.CubeDeviceExtension
     internal interface IFirmwareCatalog
     {
         Task<FirmwareReleaseInfo> GetLatestAsync(string model, bool includeBeta);
+    }
+
+    // The firmware releases feed (the releases JSON that PluginUpdateService reads too): the newest
+    // release for a model, and its download.
+    internal static class FirmwareCatalog
+    {
+        // Newest release whose .bin asset names the model; betas only when includeBeta.  Null
+        // when nothing fits or the feed can't be read — never throws.
+        public static async Task<FirmwareReleaseInfo> GetLatestAsync(string model, bool includeBeta)
+        {
+            try
+            {
+                string body = await PluginUpdateService.Http.GetStringAsync(PluginUpdateService.ReleasesUrl).ConfigureAwait(false);
+                FirmwareReleaseInfo best = null;
+                foreach (JToken item in JArray.Parse(body))
+                {
+                    string tag = (string)item["tag_name"] ?? "";
+                    JToken asset = (item["assets"] as JArray)?.FirstOrDefault(a =>
+                        ((string)a["name"] ?? "").EndsWith(".bin", StringComparison.OrdinalIgnoreCase) &&
+                        ((string)a["name"]).IndexOf(model, StringComparison.OrdinalIgnoreCase) >= 0);
+                    if (asset == null) continue;
+                    var release = new FirmwareReleaseInfo
+                    {
+                        Tag = tag,
+                        VersionInt = FwVersion.TryParseTag(tag, out int v) ? v : 0,
+                        IsBeta = (bool?)item["prerelease"] == true || tag.IndexOf('-') >= 0
+                                 || string.Equals(tag.Trim(), "Beta", StringComparison.OrdinalIgnoreCase),
+                        AssetName = (string)asset["name"],
+                        AssetUrl = (string)asset["browser_download_url"] ?? "",
+                    };
+                    if (release.IsBeta && !includeBeta) continue;
+                    if (best == null || release.VersionInt > best.VersionInt) best = release;
+                }
+                return best;
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine("[FirmwareCatalog] feed unavailable: " + ex.Message);
+                return null;
+            }
+        }
+
+        // Downloads the release's .bin to a new temp file and returns its path; the caller
+        // deletes it.  An HTTP failure throws with the reason.
+        public static async Task<string> DownloadAsync(FirmwareReleaseInfo release, Action<string> log)
+        {
+            log("Downloading " + release.AssetName + "…");
+            using (HttpResponseMessage resp = await PluginUpdateService.Http.GetAsync(release.AssetUrl).ConfigureAwait(false))
+            {
+                if (!resp.IsSuccessStatusCode)
+                    throw new HttpRequestException($"Downloading {release.AssetName} failed: HTTP {(int)resp.StatusCode} {resp.ReasonPhrase}.");
+                byte[] data = await resp.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+                string path = Path.Combine(Path.GetTempPath(), $"cube_fw_{Guid.NewGuid():N}_{Path.GetFileName(release.AssetName)}");
+                File.WriteAllBytes(path, data);
+                log($"Downloaded {data.Length} bytes.");
+                return path;
+            }
+        }
     }
 
     // Production catalog: forwards to the release lookup in FirmwareCatalog.

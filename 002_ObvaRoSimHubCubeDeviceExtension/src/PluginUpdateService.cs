@@ -19,10 +19,12 @@ public sealed class PluginUpdateService
 {
   public static readonly PluginUpdateService Instance = new();
 
-  private const string ReleasesUrl =
+  // OBVARO_RELEASES_URL points this and FirmwareCatalog at another feed.
+  internal static readonly string ReleasesUrl =
+    Environment.GetEnvironmentVariable("OBVARO_RELEASES_URL") ??
     "https://api.github.com/repos/obvaro/cube_firmware/releases";
 
-  private static readonly HttpClient Http = CreateClient();
+  internal static readonly HttpClient Http = CreateClient();
   private static readonly TimeSpan CacheTtl = TimeSpan.FromMinutes(5);
 
   private static DateTime _cachedAtUtc = DateTime.MinValue;

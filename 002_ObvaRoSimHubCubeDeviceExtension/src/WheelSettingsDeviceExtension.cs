@@ -2,6 +2,7 @@ using ObvaRo.SimHub.CubeDeviceExtension.Hid;
 using GameReaderCommon;
 using Newtonsoft.Json.Linq;
 using SimHub.Plugins;
+using SimHub.Plugins.DataPlugins.Default.DynamicCommands;
 using SimHub.Plugins.Devices;
 using SimHub.Plugins.Devices.DeviceExtensions;
 using System.Collections.Generic;
