@@ -77,8 +77,6 @@ namespace ObvaRo.Cube.StandIns
                         Manifested = true;
                     }
                     return new byte[] { (byte)_status, (byte)pollMs, 0, 0, (byte)_state, 0 };
-                case DfuRequest.GETSTATE:
-                    return new byte[] { (byte)_state };
                 case DfuRequest.UPLOAD when (_state == DfuState.DFU_IDLE || _state == DfuState.DFU_UPLOAD_IDLE) && value >= 2:
                     long offset = _addressPointer - FlashBase + (long)(value - 2) * TransferSize;
                     if (offset < 0 || offset + length > Flash.Length)

@@ -276,7 +276,6 @@ namespace ObvaRo.Cube.StandIns
         public override int ReleaseNumberBcd => 0x0100;
 
         public override string GetFileSystemName() => DevicePath;
-        public override string GetManufacturer(GetStringFlags flags) => "Cube";
         public override string GetProductName(GetStringFlags flags) => $"Cube {Model} Wheel";
         public override string GetSerialNumber(GetStringFlags flags) => _serialNumber;
         public override int GetMaxFeatureReportLength() => CubeHidConstants.REPORT_SIZE;
