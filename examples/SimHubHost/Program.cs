@@ -5,7 +5,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Newtonsoft.Json.Linq;
+using ObvaRo.Cube.StandIns;
+using ObvaRo.HidLib.DFU;
+using ObvaRo.HidLib.Devices;
 using ObvaRo.SimHub.CubeDeviceExtension;
+using ObvaRo.SimHub.CubeDeviceExtension.Hid;
 using SimHub.Plugins;
 using SimHub.Plugins.Devices;
 using SimHub.Plugins.Devices.DeviceExtensions;
@@ -15,7 +19,7 @@ namespace SimHubHost
     /// <summary>
     /// Does SimHub's part for the plugin and no more: creates each device extension, restores its
     /// settings, starts it, tells it the wheel is there and shows its tab; on close ends it and saves
-    /// its settings.
+    /// its settings. Without a wheel plugged in, the plugin runs on the stand-in wheel and bootloader.
     /// </summary>
     internal static class Program
     {
@@ -27,6 +31,12 @@ namespace SimHubHost
         {
             var pluginManager = new PluginManager();
             JObject saved = File.Exists(SettingsFile) ? JObject.Parse(File.ReadAllText(SettingsFile)) : new JObject();
+            if (CubeDeviceFactory.Discover().Length == 0)
+            {
+                var standIn = new StandInWheel(CubeWheelModel.Astra);
+                CubeWheel.Instance.DiscoverOverride = () => CubeDeviceFactory.TryCreate(standIn);
+                FirmwareUpdater.OpenOverride = () => new StandInDfuBootloader();
+            }
 
             // The extensions are internal to the plugin, so they are created as SimHub does: by reflection.
             var extensions = typeof(DeviceInfoSettings).Assembly.GetTypes()
@@ -43,8 +53,10 @@ namespace SimHubHost
                 else
                     extension.LoadDefaultSettings();
                 extension.Init(pluginManager);
-                extension.ConnectionStatusChanged(DeviceState.Attached);
+                // Attached last: the Inputs extension opens the wheel only on Attached, the Device
+                // extension reopens it on every state, so both leave it open and listening.
                 extension.ConnectionStatusChanged(DeviceState.Connected);
+                extension.ConnectionStatusChanged(DeviceState.Attached);
                 tabs.Items.Add(new TabItem { Header = extension.ExtentionTabTitle, Content = extension.CreateSettingControl() });
             }
 
