@@ -120,6 +120,9 @@ namespace ObvaRo.HidLib.Devices
         {
             if (!TryOpen())
                 return;
+            // Already listening on this stream; the running receiver serves every handler.
+            if (_inputReceiver != null && _inputReceiver.IsRunning)
+                return;
 
             var descriptor = _hidDevice.GetReportDescriptor();
             if (descriptor == null ||
@@ -129,8 +132,7 @@ namespace ObvaRo.HidLib.Devices
                 return;
             }
 
-            // A new receiver is created on each call, but handlers attached to earlier receivers
-            // stay attached.
+            // A new receiver is created only when none runs on the open stream.
             _inputReceiver = descriptor.CreateHidDeviceInputReceiver();
 
             int maxInputLen = _hidDevice.GetMaxInputReportLength();

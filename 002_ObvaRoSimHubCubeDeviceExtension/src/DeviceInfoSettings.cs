@@ -56,6 +56,7 @@ namespace ObvaRo.SimHub.CubeDeviceExtension
         /// or a non-integer reply.
         /// </summary>
         [JsonIgnore] private int _deviceVersionInt;
+        [JsonIgnore] private int _checkGeneration;   // numbers each update check; the newest one counts
 
         internal static string GetPluginVersion()
         {
@@ -191,6 +192,8 @@ namespace ObvaRo.SimHub.CubeDeviceExtension
         public async Task CheckForUpdateAsync()
         {
             if (IsUpdating) return;   // never disturb an in-flight flash
+            // A later check supersedes this one: its result and the busy flag are then left alone.
+            int check = ++_checkGeneration;
             try
             {
                 ICubeHidDevice device = Wheel.Hid;
@@ -212,6 +215,7 @@ namespace ObvaRo.SimHub.CubeDeviceExtension
                 // No stable release published yet ⇒ fall back to the beta stream.
                 if (release == null && !ReceiveBetaFirmware)
                     release = await Catalog.GetLatestAsync(model, includeBeta: true);
+                if (check != _checkGeneration) return;
                 if (release == null)
                 {
                     ClearUpdateState("Couldn't check for updates right now (offline or unavailable).");
@@ -228,8 +232,8 @@ namespace ObvaRo.SimHub.CubeDeviceExtension
                 AvailableVersionDisplay = offer.VersionDisplay;
                 UpdateCheckStatus       = offer.Status;
             }
-            catch (Exception ex) { ClearUpdateState("Couldn't check for updates: " + ex.Message); }
-            finally { IsCheckingUpdate = false; }
+            catch (Exception ex) { if (check == _checkGeneration) ClearUpdateState("Couldn't check for updates: " + ex.Message); }
+            finally { if (check == _checkGeneration) IsCheckingUpdate = false; }
         }
 
         // Reset the "Firmware Updates" box to its idle state (no offer) with the given status text.
@@ -292,7 +296,7 @@ namespace ObvaRo.SimHub.CubeDeviceExtension
 
         // Is the catalog release newer than the wheel's firmware?  Kept as a plain
         // static helper so the unit tests can cover it headless, like FormatFirmwareVersion.
-        // A tagged install is compared by tag (so another beta build also counts, plus
+        // A tagged install that is still running is compared by tag (so another beta build also counts, plus
         // installing the same version with the opposite stability); plain versions —
         // first install, or after the wheel's own updater flashed a build the plugin
         // knows nothing about — compare internal ints.
@@ -300,14 +304,15 @@ namespace ObvaRo.SimHub.CubeDeviceExtension
         {
             // e.g. installed "v3.00" (300): release 400 is newer. Release "3.00-beta1" (300) is
             // also offered because its tag differs. Release 300 tagged "V3.00" is not.
-            if (!string.IsNullOrWhiteSpace(installedTag) && FwVersion.TryParseTag(installedTag, out int tagInt))
+            if (!string.IsNullOrWhiteSpace(installedTag) &&
+                FwVersion.TryParseTag(installedTag, out int tagInt) && tagInt == deviceInt)
             {
                 if (release.VersionInt > tagInt) return true;
                 return release.VersionInt == tagInt
                     && !string.Equals(release.Tag, installedTag, StringComparison.OrdinalIgnoreCase);
             }
-            // Without a parseable tag, only a strictly higher int counts. A release whose
-            // VersionInt is 0 is never offered on this path.
+            // Without a parseable tag that matches the running version, only a strictly higher int
+            // counts. A release whose VersionInt is 0 is never offered on this path.
             return release.VersionInt > deviceInt;
         }
 

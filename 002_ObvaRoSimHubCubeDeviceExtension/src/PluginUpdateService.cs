@@ -119,6 +119,7 @@ public sealed class PluginUpdateService
     catch (Exception ex)
     {
       Trace.WriteLine("[PluginUpdate] check failed: " + ex.Message);
+      StatusText = "Plugin update failed: " + ex.Message;
     }
     finally
     {

@@ -58,6 +58,8 @@ namespace ObvaRo.Cube.Tests
 
             Assert.True(DeviceInfoSettings.IsNewer(Release("v0.40", 40), 36, ""));
             Assert.False(DeviceInfoSettings.IsNewer(Release("v0.36", 36), 36, ""));
+            // A tag left from before the wheel was flashed elsewhere gives way to the running version.
+            Assert.False(DeviceInfoSettings.IsNewer(Release("v0.40", 40), 50, "v0.36"));
         }
 
         [Fact]

@@ -124,7 +124,12 @@ namespace ObvaRo.SimHub.CubeDeviceExtension.Hid
 					if (_hid != null)
 					{
 						CubeHidDevice.CubeLog($"CubeWheel found {_hid.Model}, opening...");
-						_hid.TryOpen();
+						if (!_hid.TryOpen())
+						{
+							// A busy wheel (e.g. held by another process) is not cached, so the next read retries.
+							_hid = null;
+							return null;
+						}
 						// A failed version query marks the firmware as legacy v1.
 						IsLegacyV1 = !_hid.TryGetVersion(out _);
 						if (IsLegacyV1) CubeHidDevice.CubeLog("CubeWheel: device runs legacy HID v1 firmware — features locked until update");
