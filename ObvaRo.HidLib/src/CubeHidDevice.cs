@@ -39,8 +39,7 @@ namespace ObvaRo.HidLib.Devices
 
             try
             {
-                bool result = _hidDevice.TryOpen(out _stream);
-                if (!result || _stream == null)
+                if (!_hidDevice.TryOpen(out _stream) || _stream == null)
                 {
                     Trace.TraceError($"Failed to open {Model} device.");
                     return false;
@@ -196,7 +195,7 @@ namespace ObvaRo.HidLib.Devices
                 catch (Exception ex)
                 {
                     CubeLog($"{what} attempt {attempt + 1}/3 EXCEPTION: {ex.Message}");
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                 }
             }
             return false;
@@ -233,9 +232,9 @@ namespace ObvaRo.HidLib.Devices
 
             // Drops the report ID, if present, plus the flags and page bytes; the payload length
             // follows the device's feature report length.
-            int dataLen = featLen - header - 2;
+            int dataLen = featLen - header - CubeHidConstants.HEADER_SIZE;
             var data = new byte[dataLen];
-            Array.Copy(buf, header + 2, data, 0, dataLen);
+            Array.Copy(buf, header + CubeHidConstants.HEADER_SIZE, data, 0, dataLen);
             CubeLog($"GetSetting(0x{(byte)id:X2}) OK flags=0x{buf[header]:X2} page={buf[header + 1]} data[0..7]={BitConverter.ToString(data, 0, Math.Min(8, dataLen))}");
             return data;
         }
@@ -298,7 +297,7 @@ namespace ObvaRo.HidLib.Devices
                     CubeLog($"GetSettingMultiPage(0x{(byte)id:X2} p{page}) — ERROR flag");
                     return Array.Empty<byte>();
                 }
-                int dataStart = hdr + 2;
+                int dataStart = hdr + CubeHidConstants.HEADER_SIZE;
                 int pageStart = page * pageDataSize;
                 int remaining = totalSize - pageStart;
                 // The last page copies only what remains: 385 - 12x30 = 25 bytes.
@@ -472,8 +471,7 @@ namespace ObvaRo.HidLib.Devices
             {
                 // Two LEDs share three bytes: the even LED uses the low nibbles and the odd LED
                 // the high nibbles, in G, R, B order.
-                int byteOffset = (i / 2);
-                int byteIdx = 1 + byteOffset * 3;
+                int byteIdx = 1 + (i / 2) * 3;
                 bool high = (i & 1) == 1;
 
                 byte r4 = To4Bit(colors[i].R);
@@ -543,7 +541,7 @@ namespace ObvaRo.HidLib.Devices
             // Byte 0 is the report ID and byte 1 the command page.
             if (featLen < 2)
             {
-                CubeLog($"EnterDfuLegacy — featLen < 2");
+                CubeLog("EnterDfuLegacy — featLen < 2");
                 return;
             }
 

@@ -24,7 +24,7 @@ namespace ObvaRo.HidLib.Devices
             }
 
             // Vendor data is optional; when it is absent, SelectorPosition reads 0.
-            if (raw.Length >= 24)
+            if (raw.Length >= CubeHidConstants.JOYSTICK_REPORT_SIZE)
             {
                 j.VendorData = (uint)(raw[20] | (raw[21] << 8) | (raw[22] << 16) | (raw[23] << 24));
             }

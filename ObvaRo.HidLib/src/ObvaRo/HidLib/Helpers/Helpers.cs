@@ -1,4 +1,5 @@
 using System;
+using ObvaRo.HidLib.Devices;
 
 namespace ObvaRo.HidLib.Helpers
 {
@@ -11,7 +12,7 @@ namespace ObvaRo.HidLib.Helpers
         /// <param name="bitResolution">The resolution of output bits.</param>
         /// <param name="isLittleEndian">Indicates byte order in the output.</param>
         /// <returns>A 2-element <see cref="byte[]"/> representing the encoded value split across 16-bits.</returns>
-        public static byte[] ConvertNormalizedDoubleToTwoByteArray(double value, ushort bitResolution = 4095, bool isLittleEndian = true)
+        public static byte[] ConvertNormalizedDoubleToTwoByteArray(double value, ushort bitResolution = CubeHidConstants.ADC_MAX, bool isLittleEndian = true)
         {
             // Out-of-range input is clamped first, so the cast below never wraps; NaN passes
             // through both Max and Min unchanged and the cast result is then unspecified.
@@ -33,7 +34,7 @@ namespace ObvaRo.HidLib.Helpers
         /// <param name="bitResolution">The resolution of the input bits.</param>
         /// <param name="isLittleEndian">Indicates byte order in the input.</param>
         /// <returns>The decoded value as a <see cref="double"/> between [0.0, 1.0]</returns>
-        public static double ConvertTwoByteArrayToNormalizedDouble(byte[] data, ushort bitResolution = 4095, bool isLittleEndian = true)
+        public static double ConvertTwoByteArrayToNormalizedDouble(byte[] data, ushort bitResolution = CubeHidConstants.ADC_MAX, bool isLittleEndian = true)
         {
             // Reads data[0] and data[1] without a length check, so a shorter array throws
             // IndexOutOfRangeException.
