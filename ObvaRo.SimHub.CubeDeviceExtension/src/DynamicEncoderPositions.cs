@@ -1,3 +1,5 @@
+using ObvaRo.HidLib.Devices;
+
 namespace ObvaRo.SimHub.CubeDeviceExtension;
 
 /// <summary>
@@ -6,7 +8,7 @@ namespace ObvaRo.SimHub.CubeDeviceExtension;
 /// </summary>
 internal static class DynamicEncoderPositions
 {
-  public const int Count = 12;
+  public const int Count = CubeHidConstants.DYNAMIC_ENCODER_POSITIONS;
 
   /// <summary>Display position (1-based) for a firmware encoder index (0-based).</summary>
   public static int DisplayFor(int firmwareIndex) =>

@@ -107,8 +107,7 @@ public sealed class PluginUpdateService
       )
         return;
       StatusText = "Downloading plugin update v" + pick.Display + "…";
-      var staging = await DownloadAndStageAsync(pick).ConfigureAwait(false);
-      _stagingDir = staging;
+      _stagingDir = await DownloadAndStageAsync(pick).ConfigureAwait(false);
       AvailableVersion = pick.Display;
       _stagedVersion = pick.Display;
       StatusText = "Plugin update v" + pick.Display + " is ready to install.";

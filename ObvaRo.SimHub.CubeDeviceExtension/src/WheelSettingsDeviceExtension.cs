@@ -68,13 +68,13 @@ namespace ObvaRo.SimHub.CubeDeviceExtension
 			if (state == DeviceState.Attached)
 			{
 				// Reading Hid discovers and opens the device when none is cached.
-				Hid.CubeWheel.Instance.Hid?.TryOpen();
+				CubeWheel.Instance.Hid?.TryOpen();
 				_settings.UpdateSettings();
 			}
 			else
 			{
 				// Drops the cached device, so the next attach runs discovery again.
-				Hid.CubeWheel.Instance.Close();
+				CubeWheel.Instance.Close();
 			}
 		}
 	}

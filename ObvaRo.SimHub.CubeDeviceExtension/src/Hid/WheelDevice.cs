@@ -67,7 +67,7 @@ namespace ObvaRo.SimHub.CubeDeviceExtension.Hid
 		/// Twelve 30-degree steps shifted by one: position 0 gives 30, 10 gives 330, and 11 wraps
 		/// to 0.
 		/// </summary>
-		public double SelectorAngle => (SelectorPosition + 1) % 12 * 30;
+		public double SelectorAngle => (SelectorPosition + 1) % DynamicEncoderPositions.Count * 30;
 
 		private IList<JoyButton> _joyButtons;
 		public IList<JoyButton> JoyButtons
@@ -183,8 +183,8 @@ namespace ObvaRo.SimHub.CubeDeviceExtension.Hid
 			if (hasUsableRange)
 				Hid?.SetAxisSpan(axis, new CubeAxisSpan
 				{
-					Min = (ushort)(_calMin * 65535),
-					Max = (ushort)(_calMax * 65535)
+					Min = (ushort)(_calMin * CubeHidConstants.AXIS_SPAN_FULL),
+					Max = (ushort)(_calMax * CubeHidConstants.AXIS_SPAN_FULL)
 				});
 			return hasUsableRange;
 		}
@@ -192,9 +192,9 @@ namespace ObvaRo.SimHub.CubeDeviceExtension.Hid
 		private void OnJoystickData(object sender, CubeJoystickData data)
 		{
 			// Raw axis counts are divided by 4095, so 4095 gives 1.0 and 2048 about 0.5.
-			double left = data.Axis1 / 4095.0;
+			double left = data.Axis1 / (double)CubeHidConstants.ADC_MAX;
 			LeftClutchPaddle = left;
-			double right = data.Axis2 / 4095.0;
+			double right = data.Axis2 / (double)CubeHidConstants.ADC_MAX;
 			RightClutchPaddle = right;
 			// Only the axis under calibration widens the recorded min and max.
 			double observed = _calAxis == 1 ? left : right;
